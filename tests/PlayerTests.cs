@@ -6,7 +6,7 @@ using Xunit;
 public class SlidingDoorLiftTests : SceneTest
 {
     [Fact]
-    public void Doors_open_for_the_player_the_cabin_carries_them_up_and_comes_back_down_when_they_leave()
+    public void Doors_open_for_the_player_the_cabin_carries_them_up_and_comes_back_down_when_they_leave() => Play(() =>
     {
         Scene.Block("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(40f, 1f, 30f));
         var lift = Scene.Lift(new Vector3(0f, 0f, 17f), 6f);
@@ -30,17 +30,17 @@ public class SlidingDoorLiftTests : SceneTest
         Scene.RunUntil(() => lift.transform.position.y <= 0f);
         Scene.Run(lift.doorOpenTime);
         Near(closed, door.localPosition);
-    }
+    });
 }
 
 public class SnapBloomTrapTests : SceneTest
 {
-    readonly SnapBloomTrap _trap;
-    readonly PlayerController _local, _remote;
+    SnapBloomTrap _trap;
+    PlayerController _local, _remote;
     readonly List<string> _states = new List<string>();
     readonly HashSet<string> _sounds = new HashSet<string>();
 
-    public SnapBloomTrapTests()
+    protected override void Build()
     {
         Scene.Block("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(40f, 1f, 40f));
         _trap = Scene.Trap(new Vector3(0f, 0f, 0f));
@@ -58,7 +58,7 @@ public class SnapBloomTrapTests : SceneTest
     static bool ControlsOn(PlayerController p) => p.moveAction.action.enabled && p.jumpAction.action.enabled;
 
     [Fact]
-    public void The_local_player_is_eaten_held_and_thrown_back_out()
+    public void The_local_player_is_eaten_held_and_thrown_back_out() => Play(() =>
     {
         int snapped = 0;
         float snappedAt = 0f;
@@ -80,10 +80,10 @@ public class SnapBloomTrapTests : SceneTest
         Assert.False(Hidden(_local));
         Assert.True(ControlsOn(_local));
         Assert.Equal(new[] { "trap_warn", "trap_snap", "trap_pop" }, _sounds.OrderByDescending(s => s == "trap_warn").ThenByDescending(s => s == "trap_snap"));
-    }
+    });
 
     [Fact]
-    public void A_snap_on_an_empty_pad_reopens_without_holding()
+    public void A_snap_on_an_empty_pad_reopens_without_holding() => Play(() =>
     {
         Scene.Walk(_local, _trap.transform.position);
         Scene.Walk(_local, new Vector3(4f, 0f, 0f));
@@ -91,10 +91,10 @@ public class SnapBloomTrapTests : SceneTest
         Assert.Equal(new[] { "Open", "Warning", "Snapping", "Opening", "Grace" }, _states);
         Assert.False(Hidden(_local));
         Assert.DoesNotContain("trap_pop", _sounds);
-    }
+    });
 
     [Fact]
-    public void A_remote_player_on_the_pad_is_hidden_but_not_frozen()
+    public void A_remote_player_on_the_pad_is_hidden_but_not_frozen() => Play(() =>
     {
         Scene.Walk(_remote, _trap.transform.position);
         Scene.RunUntil(() => _trap.IsHoldingSomeone);
@@ -102,10 +102,10 @@ public class SnapBloomTrapTests : SceneTest
         Assert.True(_remote.Motor.enabled);
         Assert.False(Hidden(_local));
         Assert.True(_local.Motor.enabled && ControlsOn(_local));
-    }
+    });
 
     [Fact]
-    public void Disabling_the_trap_mid_hold_gives_everything_back_with_no_launch_and_no_sound()
+    public void Disabling_the_trap_mid_hold_gives_everything_back_with_no_launch_and_no_sound() => Play(() =>
     {
         Scene.Walk(_local, _trap.transform.position);
         Scene.RunUntil(() => _trap.IsHoldingSomeone);
@@ -115,13 +115,13 @@ public class SnapBloomTrapTests : SceneTest
         Near(Vector3.zero, _local.Motor.BaseVelocity);
         Scene.Run(0.1f);
         Assert.DoesNotContain("trap_pop", _sounds);
-    }
+    });
 }
 
 public class SporeMushroomTests : SceneTest
 {
     [Fact]
-    public void A_player_landing_on_a_mushroom_is_launched_to_its_multiple_of_the_jump_height()
+    public void A_player_landing_on_a_mushroom_is_launched_to_its_multiple_of_the_jump_height() => Play(() =>
     {
         Scene.Block("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(40f, 1f, 40f));
         var mushroom = Scene.Mushroom(Vector3.zero);
@@ -129,5 +129,5 @@ public class SporeMushroomTests : SceneTest
         Scene.RunUntil(() => player.Motor.BaseVelocity.y > 0f);
         Assert.Equal(Mathf.Sqrt(2f * 9.81f * player.jumpHeight * mushroom.heightMultiplier), player.Motor.BaseVelocity.y, 3);
         Assert.Equal(0.5f, player.transform.position.y, 3);
-    }
+    });
 }

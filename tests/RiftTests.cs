@@ -8,11 +8,16 @@ public class RiftPortalViewTests : SceneTest
 {
     static readonly int Tex = Shader.PropertyToID("_PortalTex"), Rect = Shader.PropertyToID("_PortalRect"), HasView = Shader.PropertyToID("_HasView");
     static readonly Vector3 Destination = new Vector3(500f, 2f, 500f);
-    readonly Camera _main = Scene.MainCamera(new Vector3(0f, 1.6f, -15f));
-    readonly (Transform portal, Material surface, Renderer[] own) _p = Scene.Portal(new Vector3(8f, 2f, 0f));
-    readonly RiftPortalView _view;
+    Camera _main;
+    (Transform portal, Material surface, Renderer[] own) _p;
+    RiftPortalView _view;
 
-    public RiftPortalViewTests() => _view = new RiftPortalView(_p.surface, _p.own);
+    protected override void Build()
+    {
+        _main = Scene.MainCamera(new Vector3(0f, 1.6f, -15f));
+        _p = Scene.Portal(new Vector3(8f, 2f, 0f));
+        _view = new RiftPortalView(_p.surface, _p.own);
+    }
 
     Camera Far => Object.FindObjectsByType<Camera>(FindObjectsSortMode.None).Single(c => c.name == "RiftPortalView");
 
@@ -23,7 +28,7 @@ public class RiftPortalViewTests : SceneTest
     }
 
     [Fact]
-    public void The_far_camera_renders_the_far_side_into_the_texture_the_surface_samples()
+    public void The_far_camera_renders_the_far_side_into_the_texture_the_surface_samples() => Play(() =>
     {
         Frame();
         Assert.True(Far.enabled);
@@ -36,14 +41,14 @@ public class RiftPortalViewTests : SceneTest
         Assert.InRange(centre.y, rect.y, rect.y + rect.w);
         Assert.Equal(0, Far.targetTexture.width % 32);
         Assert.Equal(1f, _p.surface.GetFloat(HasView));
-    }
+    });
 
     [Theory]
     [InlineData("closed")]
     [InlineData("without destination")]
     [InlineData("beyond 1600 m")]
     [InlineData("off screen")]
-    public void Is_not_live(string why)
+    public void Is_not_live(string why) => Play(() =>
     {
         Frame();
         if (why == "beyond 1600 m") _main.transform.position = _p.portal.position - new Vector3(0f, 0f, 1601f);
@@ -51,10 +56,10 @@ public class RiftPortalViewTests : SceneTest
         Frame(why != "closed", why != "without destination", why == "beyond 1600 m" ? 200f : 2f);
         Assert.False(Far.enabled);
         Assert.Equal(0f, _p.surface.GetFloat(HasView));
-    }
+    });
 
     [Fact]
-    public void The_texture_is_rebuilt_only_when_its_size_changes_and_the_new_one_is_handed_to_the_surface()
+    public void The_texture_is_rebuilt_only_when_its_size_changes_and_the_new_one_is_handed_to_the_surface() => Play(() =>
     {
         Frame();
         var first = _p.surface.GetTexture(Tex);
@@ -67,10 +72,10 @@ public class RiftPortalViewTests : SceneTest
         Assert.Same(Far.targetTexture, second);
         Assert.False(first.IsCreated());
         Assert.True(first == null);
-    }
+    });
 
     [Fact]
-    public void Own_renderers_are_hidden_from_the_far_camera_only_and_the_view_shows_to_the_main_camera_only_while_live()
+    public void Own_renderers_are_hidden_from_the_far_camera_only_and_the_view_shows_to_the_main_camera_only_while_live() => Play(() =>
     {
         var other = Scene.MainCamera(new Vector3(0f, 1.6f, -15f));
         other.tag = "Untagged";
@@ -85,18 +90,25 @@ public class RiftPortalViewTests : SceneTest
         seen.Clear();
         Frame(open: false);
         Assert.Contains((_main, false, 0f), seen);
-    }
+    });
 }
 
 public class RiftTunnelTests : SceneTest
 {
-    readonly Camera _main = Scene.MainCamera(new Vector3(0f, 1.6f, -15f));
-    readonly RiftTunnel _tunnel = Scene.Tunnel();
+    Camera _main;
+    RiftTunnel _tunnel;
+
+    protected override void Build()
+    {
+        _main = Scene.MainCamera(new Vector3(0f, 1.6f, -15f));
+        _tunnel = Scene.Tunnel();
+    }
+
     Transform Tube => _tunnel.GetComponentsInChildren<MeshRenderer>()[0].transform;
     MeshRenderer FlashQuad => _tunnel.GetComponentsInChildren<MeshRenderer>()[1];
 
     [Fact]
-    public void The_tube_wraps_the_camera_the_flash_covers_the_view_and_Hide_takes_them_down()
+    public void The_tube_wraps_the_camera_the_flash_covers_the_view_and_Hide_takes_them_down() => Play(() =>
     {
         _tunnel.Show();
         _tunnel.Flash(1f);
@@ -108,10 +120,10 @@ public class RiftTunnelTests : SceneTest
         Near(_main.transform.position + Vector3.forward * (_main.nearClipPlane + 0.1f), FlashQuad.transform.position);
         _tunnel.Hide();
         Assert.False(_tunnel.Showing);
-    }
+    });
 
     [Fact]
-    public void Along_a_fixed_line_the_tube_is_widened_and_placed_behind_the_origin_and_the_rush_pushes_it_back()
+    public void Along_a_fixed_line_the_tube_is_widened_and_placed_behind_the_origin_and_the_rush_pushes_it_back() => Play(() =>
     {
         var origin = new Vector3(0f, 0f, 100f);
         _tunnel.Show(origin, Vector3.right * 2f);
@@ -122,19 +134,19 @@ public class RiftTunnelTests : SceneTest
         _tunnel.SetRush(1f);
         Host.Step();
         Near(origin - Vector3.right * (90f + 320f * 0.75f), Tube.position);
-    }
+    });
 
     [Fact]
-    public void A_near_zero_flash_turns_the_quad_off()
+    public void A_near_zero_flash_turns_the_quad_off() => Play(() =>
     {
         _tunnel.Flash(0.0005f);
         Assert.False(FlashQuad.enabled);
         _tunnel.Flash(0.5f);
         Assert.True(FlashQuad.enabled);
-    }
+    });
 
     [Fact]
-    public void Cloud_renderers_are_hidden_while_the_tube_is_up_and_given_back_by_Hide()
+    public void Cloud_renderers_are_hidden_while_the_tube_is_up_and_given_back_by_Hide() => Play(() =>
     {
         var cloud = Scene.Cloud(Vector3.zero);
         var offCloud = Scene.Cloud(Vector3.zero);
@@ -146,14 +158,14 @@ public class RiftTunnelTests : SceneTest
         _tunnel.Hide();
         Assert.True(cloud.enabled);
         Assert.False(offCloud.enabled);
-    }
+    });
 
     [Fact]
-    public void Nothing_is_built_in_batch_mode()
+    public void Nothing_is_built_in_batch_mode() => Play(() =>
     {
         Application.isBatchMode = true;
         var tunnel = Scene.Tunnel();
         Assert.False(tunnel.enabled);
         Assert.Empty(tunnel.GetComponentsInChildren<MeshRenderer>());
-    }
+    });
 }

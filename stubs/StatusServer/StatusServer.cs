@@ -23,7 +23,7 @@ public sealed class StatusServer : IDisposable
         Task.Run(Serve);
     }
 
-    public void Dispose() => _listener.Close();
+    public void Dispose() => _listener.Abort();
 
     async Task Serve()
     {
