@@ -118,7 +118,8 @@ public static class Program
         Console.WriteLine("== The season pass screen (status server at " + Environment.GetEnvironmentVariable(MonthlyChallengeStatus.ServerSetting) + ")");
         var root = screen.GetComponent<UIDocument>();
         screen.gameObject.SetActive(true);
-        Scene.RunUntil(() => root.rootVisualElement.Q<Label>("ChallengeState").text != L10n.Get("common.loading") && PremiumPassStore.LocalizedPrice != null);
+        Scene.RunUntil(() => root.rootVisualElement.Q<Label>("ChallengeState").text != L10n.Get("common.loading"));
+        Scene.Run(0.5f);
         Dump(root.rootVisualElement, "shown");
         root.rootVisualElement.Q<Button>("BuyPremium").SendEvent(new ClickEvent());
         Scene.Frame();
