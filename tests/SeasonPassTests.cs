@@ -12,7 +12,7 @@ public class SeasonPassScreenTests : SceneTest
 {
     SeasonPassScreen _screen;
     StatusServer _server;
-    string _url;
+    string _url, _data;
 
     VisualElement Root => _screen.GetComponent<UIDocument>().rootVisualElement;
     string Text(string name) => Root.Q<Label>(name).text;
@@ -23,13 +23,13 @@ public class SeasonPassScreenTests : SceneTest
     {
         var data = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "challenges.json")));
         edit?.Invoke(data);
-        string file = Path.GetTempFileName();
-        File.WriteAllText(file, data.ToString());
+        _data = Path.GetTempFileName();
+        File.WriteAllText(_data, data.ToString());
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         _url = $"http://localhost:{((IPEndPoint)probe.LocalEndpoint).Port}/";
         probe.Stop();
-        if (start) _server = new StatusServer(_url, file);
+        if (start) _server = new StatusServer(_url, _data);
         Environment.SetEnvironmentVariable(MonthlyChallengeStatus.ServerSetting, _url);
     }
 
@@ -45,6 +45,7 @@ public class SeasonPassScreenTests : SceneTest
     {
         _server?.Dispose();
         Store.PayPurchases = false;
+        foreach (var purchase in Store.PendingPurchases) Store.Confirm(purchase.TransactionId);
         typeof(MonthlyChallengeStatus).GetProperty("Current").SetValue(null, null);
         typeof(PremiumPassStore).GetProperty("LocalizedPrice").SetValue(null, null);
         typeof(ChallengesScreen).GetProperty("PendingRewardReveal").SetValue(null, null);
@@ -119,6 +120,24 @@ public class SeasonPassScreenTests : SceneTest
         Assert.False(HiddenEl("Owned"));
         Assert.True(HiddenEl("BuyPremium"));
         Assert.Equal(L10n.Get("pass.note.premium_ready"), Text("Note"));
+        Assert.Empty(Store.PendingPurchases);
+    });
+
+    [Fact]
+    public void A_paid_purchase_the_server_could_not_verify_stays_pending_until_the_screen_opens_again() => Play(() =>
+    {
+        Serve();
+        Show();
+        _server.Dispose();
+        Store.PayPurchases = true;
+        Root.Q<Button>("BuyPremium").SendEvent(new ClickEvent());
+        Scene.RunUntil(() => Text("Status") == L10n.Get("pass.buy.unverified"));
+        Assert.True(HiddenEl("Owned"));
+        Assert.Single(Store.PendingPurchases);
+        _server = new StatusServer(_url, _data);
+        _screen.gameObject.SetActive(false);
+        _screen.gameObject.SetActive(true);
+        Scene.RunUntil(() => !HiddenEl("Owned"));
         Assert.Empty(Store.PendingPurchases);
     });
 

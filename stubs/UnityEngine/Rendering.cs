@@ -78,7 +78,6 @@ namespace UnityEngine
         public void SetTexture(int id, RenderTexture v) => _values[id] = v;
         public float GetFloat(int id) => Get<float>(id);
         public Vector4 GetVector(int id) => Get<Vector4>(id);
-        public Color GetColor(int id) => Get<Color>(id);
         public RenderTexture GetTexture(int id) => Get<RenderTexture>(id);
         T Get<T>(int id) => _values.TryGetValue(id, out var v) ? (T)v : default;
     }
@@ -87,7 +86,6 @@ namespace UnityEngine
     {
         internal Dictionary<string, Color> colors = new Dictionary<string, Color>();
         public void SetColor(string name, Color value) => colors[name] = value;
-        public Color GetColor(string name) => colors.TryGetValue(name, out var c) ? c : default;
     }
 
     public class Mesh : Object
@@ -147,10 +145,10 @@ namespace UnityEngine
         public override Bounds bounds => Bounds.InWorld(transform, new Bounds(center, size));
     }
 
+    /// Particles are only drawn, and nothing is drawn here.
     public class ParticleSystem : Component
     {
-        public bool isPlaying { get; private set; }
-        public void Play(bool withChildren = true) => isPlaying = true;
+        public void Play(bool withChildren = true) { }
     }
 
     /// Editor drawing: nothing is drawn.
@@ -213,7 +211,7 @@ namespace UnityEngine.Rendering.Universal
         public bool renderShadows = true, renderPostProcessing;
         public AntialiasingMode antialiasing;
         public CameraOverrideOption requiresColorOption = CameraOverrideOption.UsePipelineSettings;
-        public int rendererIndex { get; private set; } = -1;
-        public void SetRenderer(int index) => rendererIndex = index;
+        /// Picks one of the pipeline's renderers, which are not rebuilt.
+        public void SetRenderer(int index) { }
     }
 }

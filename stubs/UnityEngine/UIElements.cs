@@ -1,5 +1,5 @@
-// Stand-in for Unity's UI Toolkit: the element tree built from UXML, class lists, events, the scheduler and
-// UIDocument. Styles are not resolved: nothing is drawn.
+// Stand-in for Unity's UI Toolkit (the element tree built from UXML, class lists, events, the scheduler and
+// UIDocument; styles are not resolved, since nothing is drawn) and for the Input System's actions.
 using System;
 using System.Collections.Generic;
 using System.Linq;
