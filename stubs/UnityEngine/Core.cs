@@ -57,7 +57,6 @@ namespace UnityEngine
             Refresh();
         }
 
-        /// Brings every component's lifecycle in line with whether it is active and enabled now.
         internal void Refresh()
         {
             foreach (var c in components.ToArray()) c.Refresh();
@@ -148,7 +147,6 @@ namespace UnityEngine
 
         static readonly Dictionary<(Type, string), MethodInfo> Messages = new Dictionary<(Type, string), MethodInfo>();
 
-        /// Calls a Unity message (Awake, Update, …) when the script declares one, private or not.
         internal void Send(string message)
         {
             var key = (GetType(), message);
@@ -226,7 +224,6 @@ namespace UnityEngine
         public static int frameCount { get; internal set; }
     }
 
-    /// Settable here, since there is no real platform or batch mode to read them from.
     public static class Application
     {
         public static bool isMobilePlatform;
@@ -244,7 +241,6 @@ namespace UnityEngine
         public string text { get; internal set; }
     }
 
-    /// Loads what the game ships in its Resources folders, copied beside the program.
     public static class Resources
     {
         public static T Load<T>(string path) where T : Object
@@ -260,7 +256,6 @@ namespace UnityEngine
         }
     }
 
-    /// The host's part of the player loop: Unity runs this; here a program or a test calls Step once a frame.
     public static class Host
     {
         internal static readonly List<GameObject> Objects = new List<GameObject>();
@@ -288,7 +283,6 @@ namespace UnityEngine
             }
         }
 
-        /// Destroys the scene and starts the clock again, as loading an empty scene would.
         public static void Reset()
         {
             foreach (var g in Objects.ToArray()) g.DestroyNow();
@@ -306,7 +300,6 @@ namespace UnityEngine
                 if (b.isActiveAndEnabled) b.Send(message);
         }
 
-        /// Awaited continuations come back to the main thread, run once a frame as Unity's context does.
         sealed class MainThreadContext : SynchronizationContext
         {
             readonly ConcurrentQueue<(SendOrPostCallback, object)> _posted = new ConcurrentQueue<(SendOrPostCallback, object)>();

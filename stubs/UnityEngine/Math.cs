@@ -62,7 +62,6 @@ namespace UnityEngine
             return new Quaternion(axis.x * s, axis.y * s, axis.z * s, MathF.Cos(h));
         }
 
-        /// Z first, then X, then Y, as Unity applies Euler angles.
         public static Quaternion Euler(float x, float y, float z) =>
             AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
 
@@ -107,7 +106,6 @@ namespace UnityEngine
         }
     }
 
-    /// Row-major; a copy is taken on every write, so it keeps a struct's value semantics.
     public struct Matrix4x4
     {
         float[] _m;
@@ -173,7 +171,6 @@ namespace UnityEngine
         public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
         void SetMinMax(Vector3 lo, Vector3 hi) { center = (lo + hi) * 0.5f; extents = (hi - lo) * 0.5f; }
 
-        /// The world box around a local box carried by a transform.
         internal static Bounds InWorld(Transform t, Bounds local)
         {
             var w = new Bounds(t.TransformPoint(local.min), Vector3.zero);
@@ -205,7 +202,6 @@ namespace UnityEngine
         public static float MoveTowards(float from, float to, float maxStep) =>
             MathF.Abs(to - from) <= maxStep ? to : from + MathF.Sign(to - from) * maxStep;
 
-        /// Gradient noise on the integer lattice, 0..1, with smooth interpolation between the corners.
         public static float PerlinNoise(float x, float y)
         {
             int xi = (int)MathF.Floor(x), yi = (int)MathF.Floor(y);

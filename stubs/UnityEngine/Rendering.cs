@@ -15,7 +15,6 @@ namespace UnityEngine
 
         public static Camera main => FindObjectsByType<Camera>(FindObjectsSortMode.None).FirstOrDefault(c => c.isActiveAndEnabled && c.tag == "MainCamera");
 
-        /// A camera without a target texture draws to a 1920 x 1080 screen.
         public int pixelWidth => targetTexture != null ? targetTexture.width : 1920;
         public int pixelHeight => targetTexture != null ? targetTexture.height : 1080;
         public float aspect => (float)pixelWidth / pixelHeight;
@@ -36,7 +35,6 @@ namespace UnityEngine
             transform.SetPositionAndRotation(other.transform.position, other.transform.rotation);
         }
 
-        /// x and y from 0 to 1 across the view, z the distance in front of the camera.
         public Vector3 WorldToViewportPoint(Vector3 p)
         {
             var v = Quaternion.Inverse(transform.rotation) * (p - transform.position);
@@ -96,7 +94,6 @@ namespace UnityEngine
         public int[] triangles;
         public Bounds bounds;
         public void SetTriangles(List<int> indices, int submesh) => triangles = indices.ToArray();
-        /// Normals are only for shading, which nothing here does.
         public void RecalculateNormals() { }
 
         public void RecalculateBounds()
@@ -145,13 +142,11 @@ namespace UnityEngine
         public override Bounds bounds => Bounds.InWorld(transform, new Bounds(center, size));
     }
 
-    /// Particles are only drawn, and nothing is drawn here.
     public class ParticleSystem : Component
     {
         public void Play(bool withChildren = true) { }
     }
 
-    /// Editor drawing: nothing is drawn.
     public static class Gizmos
     {
         public static Color color;
@@ -164,7 +159,6 @@ namespace UnityEngine
     {
         public float length { get; private set; }
 
-        /// Reads the length from a PCM WAV file's header.
         internal static AudioClip FromWav(byte[] wav)
         {
             int channels = BitConverter.ToInt16(wav, 22), rate = BitConverter.ToInt32(wav, 24), bits = BitConverter.ToInt16(wav, 34);
@@ -211,7 +205,6 @@ namespace UnityEngine.Rendering.Universal
         public bool renderShadows = true, renderPostProcessing;
         public AntialiasingMode antialiasing;
         public CameraOverrideOption requiresColorOption = CameraOverrideOption.UsePipelineSettings;
-        /// Picks one of the pipeline's renderers, which are not rebuilt.
         public void SetRenderer(int index) { }
     }
 }

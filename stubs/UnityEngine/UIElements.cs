@@ -63,7 +63,6 @@ namespace UnityEngine.UIElements
         public void RemoveFromClassList(string c) => _classes.Remove(c);
         public void EnableInClassList(string c, bool enable) { if (enable) AddToClassList(c); else RemoveFromClassList(c); }
 
-        /// Trickles down from the root to this element, then bubbles back up.
         public void SendEvent(EventBase e)
         {
             var path = new List<VisualElement>();
@@ -74,7 +73,6 @@ namespace UnityEngine.UIElements
 
         public ScheduledItem schedule => new ScheduledItem { element = this };
 
-        /// Runs, once, every item that is due and whose element is on a panel.
         internal static void RunScheduler()
         {
             long now = (long)(Time.time * 1000f);
@@ -124,7 +122,6 @@ namespace UnityEngine.UIElements
 
     public static class UQueryExtensions
     {
-        /// The first element, this one or below it, of the type and with the name.
         public static T Q<T>(this VisualElement e, string name = null) where T : VisualElement =>
             e is T t && (name == null || e.name == name) ? t : e.Children().Select(c => c.Q<T>(name)).FirstOrDefault(c => c != null);
     }
@@ -135,7 +132,6 @@ namespace UnityEngine.UIElements
         public VisualTreeAsset(string uxml) { _uxml = XElement.Parse(uxml); }
         public VisualElement Instantiate() => Build(_uxml);
 
-        /// Each UXML tag is the type of that name: UI Toolkit's own, or a [UxmlElement] of the game's.
         static VisualElement Build(XElement x)
         {
             string tag = x.Name.LocalName == "UXML" ? nameof(VisualElement) : x.Name.LocalName;
@@ -151,7 +147,6 @@ namespace UnityEngine.UIElements
         }
     }
 
-    /// Builds its tree from the UXML each time it is enabled and takes it off the panel when disabled.
     public class UIDocument : MonoBehaviour
     {
         public VisualTreeAsset visualTreeAsset;
