@@ -154,6 +154,9 @@ public class RiftPortalView
         _cam.farClipPlane  = main.farClipPlane + _cam.nearClipPlane;
 
         // ---- off-centre lens, cropped to the disc's screen rect ------------------------
+        // The lens is the main camera's, screen shape included, not the texture's, so the crop
+        // below picks out exactly what the main camera sees in the rect, unstretched.
+        _cam.aspect = main.aspect;
         _cam.ResetProjectionMatrix();
         float rw = rect.z;
         float rh = rect.w;

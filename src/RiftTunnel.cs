@@ -33,6 +33,7 @@ public class RiftTunnel : MonoBehaviour
     private Transform _tube, _flash;
     private MeshRenderer _tubeRenderer, _flashRenderer;
     private Material _tubeInstance, _flashInstance;
+    private Mesh _tubeMesh, _flashMesh;
     private float _rush;      // 0 = travel speed in the tunnel, 1 = full rush
     private float _flashAlpha;
     private bool _fixed;
@@ -52,7 +53,7 @@ public class RiftTunnel : MonoBehaviour
 
         _tube = new GameObject("Tube").transform;
         _tube.SetParent(transform, false);
-        _tube.gameObject.AddComponent<MeshFilter>().sharedMesh = BuildTube(56);
+        _tube.gameObject.AddComponent<MeshFilter>().sharedMesh = _tubeMesh = BuildTube(56);
         _tubeRenderer = _tube.gameObject.AddComponent<MeshRenderer>();
         _tubeRenderer.shadowCastingMode = ShadowCastingMode.Off;
         _tubeRenderer.receiveShadows = false;
@@ -67,7 +68,7 @@ public class RiftTunnel : MonoBehaviour
 
         _flash = new GameObject("Flash").transform;
         _flash.SetParent(transform, false);
-        _flash.gameObject.AddComponent<MeshFilter>().sharedMesh = BuildQuad();
+        _flash.gameObject.AddComponent<MeshFilter>().sharedMesh = _flashMesh = BuildQuad();
         _flashRenderer = _flash.gameObject.AddComponent<MeshRenderer>();
         _flashRenderer.shadowCastingMode = ShadowCastingMode.Off;
         _flashRenderer.receiveShadows = false;
@@ -126,6 +127,11 @@ public class RiftTunnel : MonoBehaviour
     private void OnDestroy()
     {
         foreach (var r in _hidden) if (r != null) r.enabled = true;
+        // The material copies and meshes built in Awake are this tunnel's own and go with it.
+        if (_tubeInstance != null) Destroy(_tubeInstance);
+        if (_flashInstance != null) Destroy(_flashInstance);
+        if (_tubeMesh != null) Destroy(_tubeMesh);
+        if (_flashMesh != null) Destroy(_flashMesh);
     }
 
     /// <summary>

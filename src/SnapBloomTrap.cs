@@ -172,11 +172,16 @@ public class SnapBloomTrap : MonoBehaviour
         float omega = (_state == State.Snapping ? 9f : _state == State.Opening ? 3.2f : 6f) * Mathf.PI * 2f;
         // Lower damping while opening lets the petals overshoot and wobble as they part.
         float zeta = _state == State.Opening ? 0.35f : 0.6f;
-        // A semi-implicit Euler step of a damped spring that pulls _angle towards target; it is
-        // driven by deltaTime and has no fixed duration.
-        float accel = omega * omega * (target - _angle) - 2f * zeta * omega * _angleVel;
-        _angleVel += accel * dt;
-        _angle += _angleVel * dt;
+        // Semi-implicit Euler steps of a damped spring that pulls _angle towards target; it is
+        // driven by deltaTime and has no fixed duration. The frame is cut into steps of at most
+        // 1/60 s, as a longer step makes the stiff snap spring blow up.
+        int steps = Mathf.CeilToInt(dt * 60f);
+        for (int i = 0; i < steps; i++)
+        {
+            float accel = omega * omega * (target - _angle) - 2f * zeta * omega * _angleVel;
+            _angleVel += accel * (dt / steps);
+            _angle += _angleVel * (dt / steps);
+        }
 
         ApplyPetals(shiver);
 

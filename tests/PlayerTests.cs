@@ -83,6 +83,15 @@ public class SnapBloomTrapTests : SceneTest
     });
 
     [Fact]
+    public void At_thirty_frames_a_second_the_petals_still_shut_and_settle() => Play(() =>
+    {
+        Scene.Walk(_local, _trap.transform.position);
+        for (int i = 0; i < 90; i++) Host.Step(1f / 30f);
+        Assert.True(_trap.IsHoldingSomeone);
+        Near(Quaternion.Euler(-_trap.closedAngle, 0f, 0f) * Vector3.forward, _trap.petals[0].localRotation * Vector3.forward);
+    });
+
+    [Fact]
     public void A_snap_on_an_empty_pad_reopens_without_holding() => Play(() =>
     {
         Scene.Walk(_local, _trap.transform.position);

@@ -41,6 +41,11 @@ public class RiftPortalViewTests : SceneTest
         Assert.InRange(centre.y, rect.y, rect.y + rect.w);
         Assert.Equal(0, Far.targetTexture.width % 32);
         Assert.Equal(1f, _p.surface.GetFloat(HasView));
+        // What the main camera sees at a point of the rect, the far camera sees at the same point of its texture.
+        var point = _p.portal.position + new Vector3(1f, 1.5f, 0f);
+        var seen = _main.WorldToViewportPoint(point);
+        var far = Far.WorldToViewportPoint(point + Destination - _p.portal.position);
+        Near(new Vector3((seen.x - rect.x) / rect.z, (seen.y - rect.y) / rect.w, far.z), far);
     });
 
     [Theory]

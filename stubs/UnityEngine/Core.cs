@@ -91,7 +91,7 @@ namespace UnityEngine
             if (_destroyed) return;
             foreach (var child in transform.children.ToArray()) child.gameObject.DestroyNow();
             transform.SetParent(null, false);
-            foreach (var c in components.ToArray()) c.DestroyNow();
+            foreach (var c in Enumerable.Reverse(components.ToArray())) c.DestroyNow();
             Host.Objects.Remove(this);
             _destroyed = true;
         }

@@ -17,7 +17,8 @@ namespace UnityEngine
 
         public int pixelWidth => targetTexture != null ? targetTexture.width : 1920;
         public int pixelHeight => targetTexture != null ? targetTexture.height : 1080;
-        public float aspect => (float)pixelWidth / pixelHeight;
+        float? _aspect;
+        public float aspect { get => _aspect ?? (float)pixelWidth / pixelHeight; set => _aspect = value; }
 
         public Matrix4x4 projectionMatrix
         {
