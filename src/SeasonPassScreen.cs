@@ -121,7 +121,7 @@ public class SeasonPassScreen : UITKScreen
         }
         // Pressing the challenge button arms the reward reveal before the nav
         // moves on to the challenges screen.
-        ((CallbackEventHandler)root.Q<NavButton>("ViewChallenge"))?.RegisterCallback<PointerDownEvent>(ArmRewardReveal, TrickleDown.TrickleDown);
+        root.Q<NavButton>("ViewChallenge")?.RegisterCallback<PointerDownEvent>(ArmRewardReveal, TrickleDown.TrickleDown);
     }
 
     /// <summary>
