@@ -177,7 +177,7 @@ public class RiftTunnel : MonoBehaviour
         // to its own view.
         if (cam != Camera.main) return;
 
-        var cam2 = cam.transform;
+        var camTransform = cam.transform;
         if (_tubeRenderer.enabled)
         {
             // The rush pushes the tube further back along its axis.
@@ -194,8 +194,8 @@ public class RiftTunnel : MonoBehaviour
             else
             {
                 _tube.SetPositionAndRotation(
-                    cam2.position - cam2.forward * (behindCamera + push),
-                    Quaternion.LookRotation(cam2.forward, cam2.up));
+                    camTransform.position - camTransform.forward * (behindCamera + push),
+                    Quaternion.LookRotation(camTransform.forward, camTransform.up));
             }
         }
 
@@ -205,8 +205,8 @@ public class RiftTunnel : MonoBehaviour
             // scene.
             float d = cam.nearClipPlane + 0.1f;
             _flash.SetPositionAndRotation(
-                cam2.position + cam2.forward * d,
-                Quaternion.LookRotation(cam2.forward, cam2.up));
+                camTransform.position + camTransform.forward * d,
+                Quaternion.LookRotation(camTransform.forward, camTransform.up));
             // v is the view height at distance d; 2*0.4*tan(30°) is about 0.46 for a 60° FOV and
             // 0.3 near plane. Aspect and 3.2 make sure the quad overfills the whole screen.
             float v = 2f * d * Mathf.Tan(cam.fieldOfView * 0.5f * Mathf.Deg2Rad);
