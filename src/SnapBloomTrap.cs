@@ -400,11 +400,11 @@ public class SnapBloomTrap : MonoBehaviour
         Gizmos.color = new Color(1f, 0.3f, 0.5f, 0.8f);
         float r = triggerRadius * transform.lossyScale.x;
         Vector3 c = transform.position;
-        const int S = 32;
+        const int Segments = 32;
         Vector3 prev = c + Vector3.right * r;
-        for (int i = 1; i <= S; i++)
+        for (int i = 1; i <= Segments; i++)
         {
-            float a = i * Mathf.PI * 2f / S;
+            float a = i * Mathf.PI * 2f / Segments;
             Vector3 next = c + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * r;
             Gizmos.DrawLine(prev, next);
             prev = next;
